@@ -149,7 +149,9 @@ namespace WuwaResourcePacks
                 // and it throws once its cache is full, which AfterLook catches.
                 if (!art.Recall(ItemMode.Ghost, visual.name, out apply, out recalled))
                 {
-                    apply = art.Fitted(visual, PackVisual.FitFor(kind, visual.bounds, art.Mesh.bounds, root.transform, filter.transform, null, false, null, null, default, true));
+                    recalled = PackVisual.FitFor(kind, visual.bounds, art.Mesh.bounds, root.transform, filter.transform, null, false, null, null, default, true);
+                    apply = art.Fitted(visual, recalled);
+                    art.Remember(ItemMode.Ghost, visual, apply, recalled);
                 }
 
                 Il2CppReferenceArray<Material> shown = renderer.sharedMaterials;
@@ -196,7 +198,7 @@ namespace WuwaResourcePacks
             }
         }
 
-        static bool PickupKind(string name, out PackKind kind)
+        internal static bool PickupKind(string name, out PackKind kind)
         {
             // Exact, case-sensitive names after trimming.
             switch ((name ?? "").Trim())
