@@ -39,6 +39,18 @@ namespace WuwaResourcePacks.Tests
 
         internal static MeshRenderer Art(GameObject root) => root.transform.GetChild(0).Find("WuwaPack.Item/WuwaPack.Mesh")?.GetComponent<MeshRenderer>();
 
+        // A package read through to its end without the plug-in's driver.
+        internal static PackArt Load(PackKind kind)
+        {
+            PackArt art = null;
+            using IEnumerator<string> steps = PackArt.Prepare(kind, loaded => art = loaded);
+            while (steps.MoveNext()) { }
+            return art;
+        }
+
+        // The game's stock box mesh, 0.3 x 0.2 x 0.12 about the origin.
+        internal static Mesh StockMesh(string name) => Stock(Game.Items.Spawn("ground:" + name)).GetComponent<MeshFilter>().sharedMesh;
+
         internal bool Logged(string part) => Log.Any(l => l.Contains(part));
 
         public void Dispose()

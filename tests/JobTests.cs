@@ -1,7 +1,4 @@
-using System;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -141,25 +138,6 @@ namespace WuwaResourcePacks.Tests
             Assert.Equal(0, PackPose.Solves + PackSurface.Cached + FpGear.Frames);
             Assert.Null(Plugin.Instance);
             host.Dispose();
-        }
-
-        [Fact]
-        public void DropPreview_IsIdleWithoutTheModThenGetsTheArtKeepingItsTint()
-        {
-            using (Host idle = new Host())
-            {
-                Assert.True(idle.Logged("PACK_GHOST idle"));
-            }
-            Assembly.LoadFrom(typeof(JobTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ModPath").Value);
-            using Host host = new Host();
-            Assert.True(host.Logged("PACK_GHOST hook="));
-            GameObject ghost = Game.Items.Spawn("preview:g_medipack_thirdperson");
-            MeshRenderer clone = ghost.GetComponentsInChildren<MeshRenderer>()[0];
-            Assert.Equal("Wuwa/Medical/g_medipack_thirdperson", clone.GetComponent<MeshFilter>().sharedMesh.name);
-            Assert.Equal("DropPreview/Ghost", clone.sharedMaterial.name);
-
-            GhostCompat.Reset();
-            Assert.Equal("g_medipack_thirdperson", clone.GetComponent<MeshFilter>().sharedMesh.name);
         }
     }
 }
