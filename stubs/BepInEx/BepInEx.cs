@@ -46,7 +46,7 @@ namespace BepInEx
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16 }
+    public enum LogLevel { None = 0, Warning = 4, Info = 16 }
 
     public sealed class LogEventArgs : EventArgs
     {
@@ -72,7 +72,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write(LogLevel.Info, data);
         public void LogWarning(object data) => Write(LogLevel.Warning, data);
-        public void LogError(object data) => Write(LogLevel.Error, data);
 
         void Write(LogLevel level, object data)
         {
@@ -99,7 +98,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath))
             {
                 return;
@@ -119,8 +117,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath { get; }
 
         // Binding the same key twice gives the same entry.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)

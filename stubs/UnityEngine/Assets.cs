@@ -48,12 +48,6 @@ namespace UnityEngine
                 foreach (int[] s in submeshes) all.AddRange(s);
                 return all.ToArray();
             }
-            set
-            {
-                if (!isReadable) return;
-                subMeshCount = 1;
-                SetTriangles(value, 0);
-            }
         }
 
         public int subMeshCount
@@ -80,12 +74,6 @@ namespace UnityEngine
             }
             submeshes[submesh] = stored;
             if (calculateBounds) RecalculateBounds();
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= submeshes.Count) throw new ArgumentOutOfRangeException(nameof(submesh));
-            return isReadable ? (int[])submeshes[submesh].Clone() : Array.Empty<int>();
         }
 
         public void RecalculateBounds()
@@ -126,7 +114,7 @@ namespace UnityEngine
         private static T[] Copy<T>(T[] source) => source == null ? Array.Empty<T>() : (T[])source.Clone();
     }
 
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
@@ -141,60 +129,22 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private byte[] rgba;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
-            Store(width, height, format, new byte[width * height * 4]);
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => Resize(width, height);
 
-        public TextureFormat format { get; private set; }
-
-        // Rows are kept bottom row first, so y = 0 is the bottom as in Unity.
-        internal void Store(int width, int height, TextureFormat format, byte[] pixels)
+        internal void Resize(int width, int height)
         {
             this.width = width;
             this.height = height;
-            this.format = format;
-            rgba = pixels;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            int i = (Wrap(y, height) * width + Wrap(x, width)) * 4;
-            return new Color(rgba[i] / 255f, rgba[i + 1] / 255f, rgba[i + 2] / 255f, rgba[i + 3] / 255f);
-        }
-
-        private int Wrap(int c, int size)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Repeat:
-                    return (c % size + size) % size;
-                case TextureWrapMode.Mirror:
-                    int m = (c % (2 * size) + 2 * size) % (2 * size);
-                    return m < size ? m : 2 * size - 1 - m;
-                case TextureWrapMode.MirrorOnce:
-                    return Math.Clamp(c < 0 ? -c - 1 : c, 0, size - 1);
-                default:
-                    return Math.Clamp(c, 0, size - 1);
-            }
         }
     }
 
     public static class ImageConversion
     {
-        // Unity decodes PNG (to ARGB32) and JPG (to RGB24); anything else fails and leaves the
-        // texture unchanged.
+        // Decodes the image for real; bytes that don't decode leave the texture as it was.
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
         {
-            if (tex == null || data == null || data.Length < 4) return false;
-            bool png = data[0] == 0x89 && data[1] == 0x50 && data[2] == 0x4E && data[3] == 0x47;
-            bool jpg = data[0] == 0xFF && data[1] == 0xD8;
-            if (!png && !jpg) return false;
             ImageResult image;
             try
             {
@@ -204,12 +154,8 @@ namespace UnityEngine
             {
                 return false;
             }
-            int row = image?.Width * 4 ?? 0;
-            if (row <= 0 || image.Height <= 0 || image.Data == null || image.Data.Length < row * image.Height) return false;
-            byte[] flipped = new byte[row * image.Height];
-            for (int y = 0; y < image.Height; y++)
-                Buffer.BlockCopy(image.Data, (image.Height - 1 - y) * row, flipped, y * row, row);
-            tex.Store(image.Width, image.Height, png ? TextureFormat.ARGB32 : TextureFormat.RGB24, flipped);
+            if (image == null || image.Width <= 0 || image.Height <= 0) return false;
+            tex.Resize(image.Width, image.Height);
             return true;
         }
     }
@@ -321,11 +267,9 @@ namespace UnityEngine
         public float GetFloat(int nameID) => values.Floats.TryGetValue(nameID, out float v) ? v : 0f;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => values.Floats[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => values.Colors.TryGetValue(nameID, out Color v) ? v : default;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => values.Colors[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => values.Textures.TryGetValue(nameID, out Texture v) ? v : null;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => values.Textures[nameID] = value;
@@ -352,16 +296,12 @@ namespace UnityEngine
 
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public string[] shaderKeywords => keywords.ToArray();
 
         public void SetOverrideTag(string tag, string value)
         {
             if (string.IsNullOrEmpty(value)) tags.Remove(tag);
             else tags[tag] = value;
         }
-
-        // This stand-in's shaders declare no tags of their own, so only overrides are found.
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out string value) ? value : "";
 
         // -1 means the shader's own queue, as in Unity.
         public int renderQueue

@@ -15,11 +15,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public int Length => items.Length;
 
-        public T this[int index]
-        {
-            get => items[index];
-            set => items[index] = value;
-        }
+        public T this[int index] => items[index];
 
         public void CopyTo(T[] array, int index) => Array.Copy(items, 0, array, index, items.Length);
 
@@ -33,8 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
     {
         public Il2CppReferenceArray(T[] array) : base((T[])array.Clone()) { }
-
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
 
         public static implicit operator Il2CppReferenceArray<T>(T[] array) => array is null ? null : new Il2CppReferenceArray<T>(array);
     }

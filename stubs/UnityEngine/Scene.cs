@@ -101,8 +101,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> scene = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -277,7 +275,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentNode is null ? localScale : Vector3.Scale(parentNode.lossyScale, localScale);
 
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 forward => rotation * Vector3.forward;
 
         public Matrix4x4 localToWorldMatrix
@@ -293,7 +290,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public int childCount => children.Count;
@@ -399,22 +395,14 @@ namespace UnityEngine
 
         public void Clear() => values.Clear();
 
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => values.Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.Floats.TryGetValue(nameID, out float v) ? v : 0f;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetColor(int nameID, Color value) => values.Colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.Colors.TryGetValue(nameID, out Color v) ? v : default;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) => values.Textures[nameID] = value;
+        public void SetFloat(string name, float value) => values.Floats[Shader.PropertyToID(name)] = value;
+        public void SetColor(string name, Color value) => values.Colors[Shader.PropertyToID(name)] = value;
+        public Color GetColor(string name) => values.Colors.TryGetValue(Shader.PropertyToID(name), out Color v) ? v : default;
     }
 
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     // The host stand-in's frame: what the engine's player loop does for script callbacks.
@@ -425,7 +413,6 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.deltaTime = deltaTime;
-            Time.frameCount++;
             Exception failure = Pass("Update");
             Exception late = Pass("LateUpdate");
             failure ??= late;
