@@ -146,7 +146,8 @@ namespace WuwaResourcePacks
                 Mesh apply;
                 PackFit recalled;
                 // A mesh remembered for ghost mode wins; otherwise Fitted builds or reuses one,
-                // and it throws once its cache is full, which AfterLook catches.
+                // which is then remembered, and it throws once its cache is full, which AfterLook
+                // catches.
                 if (!art.Recall(ItemMode.Ghost, visual.name, out apply, out recalled))
                 {
                     recalled = PackVisual.FitFor(kind, visual.bounds, art.Mesh.bounds, root.transform, filter.transform, null, false, null, null, default, true);
