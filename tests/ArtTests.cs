@@ -17,7 +17,7 @@ namespace WuwaResourcePacks.Tests
 
         public void Dispose() => HostLoop.Clear();
 
-        static PackFit Fit(Mesh stock, float growth) => PackFit.Measure(stock.bounds, Host.Load(PackKind.Tool).Mesh.bounds, Vector3.up, Vector3.forward, null, growth);
+        static PackFit Fit(PackArt art, Mesh stock, float growth) => PackFit.Measure(stock.bounds, art.Mesh.bounds, Vector3.up, Vector3.forward, null, growth);
 
         [Fact]
         public void Prepare_RefusesAMissingPackage()
@@ -32,18 +32,18 @@ namespace WuwaResourcePacks.Tests
         {
             PackArt art = Host.Load(PackKind.Tool);
             Mesh stock = Host.StockMesh("AmmoPack_Tool_Lod1");
-            PackFit fit = Fit(stock, 1f);
+            PackFit fit = Fit(art, stock, 1f);
             Mesh fitted = art.Fitted(stock, fit);
             Assert.Equal(fit.Center, fitted.bounds.center);
             Assert.False(fitted.isReadable);
             Assert.Same(fitted, art.Fitted(Host.StockMesh("AmmoPack_Tool_Lod1"), fit));
-            Assert.NotSame(fitted, art.Fitted(stock, Fit(stock, 1.1f)));
+            Assert.NotSame(fitted, art.Fitted(stock, Fit(art, stock, 1.1f)));
             Object.Destroy(fitted);
             Mesh rebuilt = art.Fitted(stock, fit);
             Assert.True(rebuilt != null && !ReferenceEquals(rebuilt, fitted));
 
-            for (int i = 2; i < 32; i++) art.Fitted(stock, Fit(stock, 1f + i * 0.001f));
-            Assert.Throws<InvalidOperationException>(() => art.Fitted(stock, Fit(stock, 1.2f)));
+            for (int i = 2; i < 32; i++) art.Fitted(stock, Fit(art, stock, 1f + i * 0.001f));
+            Assert.Throws<InvalidOperationException>(() => art.Fitted(stock, Fit(art, stock, 1.2f)));
         }
 
         [Fact]
@@ -51,7 +51,7 @@ namespace WuwaResourcePacks.Tests
         {
             PackArt art = Host.Load(PackKind.Tool);
             Mesh stock = Host.StockMesh("AmmoPack_Tool_Lod1");
-            PackFit fit = Fit(stock, 1.225f);
+            PackFit fit = Fit(art, stock, 1.225f);
             Mesh fitted = art.Fitted(stock, fit);
             art.Remember(ItemMode.World, stock, fitted, fit);
             Assert.True(art.Recall(ItemMode.World, "AmmoPack_Tool_Lod1", out Mesh mesh, out PackFit recalled));
@@ -81,7 +81,7 @@ namespace WuwaResourcePacks.Tests
             Assert.Equal(2450, world[0].renderQueue);
             Assert.True(world[0].IsKeywordEnabled("_ALPHATEST_ON"));
 
-            Mesh fitted = art.Fitted(Host.StockMesh("x"), Fit(Host.StockMesh("x"), 1f));
+            Mesh fitted = art.Fitted(Host.StockMesh("x"), Fit(art, Host.StockMesh("x"), 1f));
             art.Dispose();
             Assert.True(world[0] == null && fitted == null && art.Mesh == null && world[0].mainTexture == null);
             Assert.True(first[0] != null);
