@@ -118,12 +118,13 @@ namespace WuwaResourcePacks
                     matchedStock++;
                 }
 
-                // A source slot without the float falls back to the main material's value.
+                // A source slot without the float falls back to the main material's value; when
+                // that has none either (NaN), the art's float is left as it is.
                 float wantEnable = source.HasProperty(EnableId) ? source.GetFloat(EnableId) : enable;
                 bool wantKeyword = source.IsKeywordEnabled(Keyword);
                 // Writes happen only on a difference so unchanged materials are not touched every
                 // frame.
-                if (item.HasProperty(EnableId) && !Same(item.GetFloat(EnableId), wantEnable))
+                if (item.HasProperty(EnableId) && !float.IsNaN(wantEnable) && !Same(item.GetFloat(EnableId), wantEnable))
                 {
                     item.SetFloat(EnableId, wantEnable);
                     wrote++;

@@ -306,17 +306,19 @@ namespace WuwaResourcePacks
             if (float.IsFinite(near)) c.Near = near; else { c.SignedL = c.SignedR = -1f; }
             c.Other = left.HasValue && right.HasValue ?
                 (Mathf.Abs(c.SignedL) >= Mathf.Abs(c.SignedR) ? c.SignedL : c.SignedR) :
-                (c.SignedL >= 0f ? c.SignedL : c.SignedR);
+                (left.HasValue ? c.SignedL : c.SignedR);
             c.Rest = -1f;
             return c;
         }
         /// <summary>
-        /// Passes when the nearest palm was measured and lies within budget, and no palm is more
-        /// than NoPenetration inside the art.
+        /// Passes when the nearest palm was measured and lies within budget, and no measured palm
+        /// is more than NoPenetration inside the art. As in Clearance, values at or below -0.5 are
+        /// the -1 placeholders of a palm that was not measured.
         /// </summary>
         static bool Meets(Cand c, float budget) {
             if (!(c.Near >= 0f) || c.Near > budget) return false;
-            if (c.SignedL < -NoPenetration || c.SignedR < -NoPenetration) return false;
+            if (c.SignedL > -0.5f && c.SignedL < -NoPenetration ||
+                c.SignedR > -0.5f && c.SignedR < -NoPenetration) return false;
             return true;
         }
         /// <summary>
@@ -349,10 +351,12 @@ namespace WuwaResourcePacks
         }
         /// <summary>
         /// Penetration counts ten times its depth on top of Near, and an unmeasured Near adds 999.
+        /// The -1 placeholders of an unmeasured palm are no penetration.
         /// Example: SignedL -0.02, SignedR 0.03 and Near 0.02 score 0.2 + 0.02 = 0.22.
         /// </summary>
         static float Score(Cand c) {
-            return (c.SignedL < 0f ? -c.SignedL * 10f : 0f) + (c.SignedR < 0f ? -c.SignedR * 10f : 0f) +
+            return (c.SignedL < 0f && c.SignedL > -0.5f ? -c.SignedL * 10f : 0f) +
+                (c.SignedR < 0f && c.SignedR > -0.5f ? -c.SignedR * 10f : 0f) +
                 (c.Near < 0f ? 999f : c.Near);
         }
 

@@ -44,7 +44,8 @@ internal static class PackSurface
         if (mesh == null) { why = "no mesh"; return null; }
         // The "R" format keeps distinct floats distinct in the key.
         string key = "art:" + mesh.GetInstanceID().ToString() + ":" + rotation.x.ToString("R") + "," + rotation.y.ToString("R")
-            + "," + rotation.z.ToString("R") + "," + rotation.w.ToString("R") + ":" + scale.ToString("R");
+            + "," + rotation.z.ToString("R") + "," + rotation.w.ToString("R") + ":" + scale.ToString("R")
+            + ":" + centre.x.ToString("R") + "," + centre.y.ToString("R") + "," + centre.z.ToString("R");
         if (cache.TryGetValue(key, out var hit) && hit.Points != null && hit.Points.Length == mesh.vertexCount) return hit;
         return Build(key, mesh, rotation, scale, centre, out why);
     }
@@ -58,7 +59,8 @@ internal static class PackSurface
         // An all-zero matrix, as a default Matrix4x4 is, would collapse every point onto the
         // origin.
         if (meshToNode.m33 == 0f) meshToNode = UnityEngine.Matrix4x4.identity;
-        string key = "map:" + mesh.GetInstanceID().ToString() + ":" + meshToNode.GetHashCode().ToString();
+        string key = "map:" + mesh.GetInstanceID().ToString();
+        for (int i = 0; i < 16; i++) key += ":" + meshToNode[i % 4, i / 4].ToString("R");
         if (cache.TryGetValue(key, out var hit) && hit.Points != null && hit.Points.Length == mesh.vertexCount) return hit;
         UnityEngine.Vector3[] v; int[] t;
         try

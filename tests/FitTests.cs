@@ -189,6 +189,10 @@ namespace WuwaResourcePacks.Tests
             Assert.Equal(1, PackSurface.Overflows);
             PackSurface.Clear();
             Assert.Equal(0, PackSurface.Cached + PackSurface.Reads + PackSurface.Builds);
+
+            // The same art turned about another centre is built again, not taken from the cache.
+            Assert.NotEqual(PackSurface.Oriented(first, Quaternion.identity, 1f, Vector3.zero, out _).Points[0],
+                PackSurface.Oriented(first, Quaternion.identity, 1f, Vector3.one, out _).Points[0]);
         }
     }
 }
