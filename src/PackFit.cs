@@ -351,12 +351,10 @@ namespace WuwaResourcePacks
         }
         /// <summary>
         /// Penetration counts ten times its depth on top of Near, and an unmeasured Near adds 999.
-        /// The -1 placeholders of an unmeasured palm are no penetration.
         /// Example: SignedL -0.02, SignedR 0.03 and Near 0.02 score 0.2 + 0.02 = 0.22.
         /// </summary>
         static float Score(Cand c) {
-            return (c.SignedL < 0f && c.SignedL > -0.5f ? -c.SignedL * 10f : 0f) +
-                (c.SignedR < 0f && c.SignedR > -0.5f ? -c.SignedR * 10f : 0f) +
+            return (c.SignedL < 0f ? -c.SignedL * 10f : 0f) + (c.SignedR < 0f ? -c.SignedR * 10f : 0f) +
                 (c.Near < 0f ? 999f : c.Near);
         }
 
