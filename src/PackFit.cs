@@ -413,7 +413,7 @@ namespace WuwaResourcePacks
             var limit = Mathf.Max(safe * swept.x / stock.extents.x,
                 Mathf.Max(safe * swept.y / stock.extents.y, safe * swept.z / stock.extents.z));
             float allowed = Mathf.Max(1f, growth);
-            if (limit > 1e-4f) allowed = Mathf.Min(allowed, PackFit.PickupGrowth / limit);
+            if (limit > 1e-4f) allowed = Mathf.Min(allowed, PickupGrowth / limit);
             allowed = Mathf.Max(1f, allowed);
             // slack is the room left on each axis. Grown art can exceed the stock and make it
             // negative.
@@ -463,11 +463,11 @@ namespace WuwaResourcePacks
         static Quaternion Orient(Bounds stock, Vector3 up, Vector3 facing) {
             var longAxis = LongAxis(stock, up);
             var forward = Vector3.ProjectOnPlane(facing, longAxis);
-            if (forward.sqrMagnitude < PackFit.CorrectionReach)
+            if (forward.sqrMagnitude < CorrectionReach)
                 forward = Vector3.ProjectOnPlane(up, longAxis);
             int thinAxis = stock.size.x >= stock.size.y && stock.size.x >= stock.size.z ? 0 :
                 stock.size.y >= stock.size.z ? 1 : 2;
-            if (forward.sqrMagnitude < PackFit.CorrectionReach)
+            if (forward.sqrMagnitude < CorrectionReach)
                 forward = thinAxis == 2 ? Vector3.up : Vector3.forward;
             return Quaternion.LookRotation(forward, longAxis);
         }

@@ -225,8 +225,8 @@ public sealed class PackVisual : MonoBehaviour
 
     // Pickups grow the art by 1.225x, rest poses by 1.08x.
     private static float GrowthFor(bool pickup) => pickup
-        ? 1.225f
-        : 1.08f;
+        ? PackFit.PickupGrowth
+        : PackFit.WorldGrowth;
 
     private static Vector3 HostScale(Transform node) => node == null ? Vector3.one : node.lossyScale;
 
