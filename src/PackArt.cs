@@ -51,36 +51,36 @@ namespace WuwaResourcePacks
             }
 
             // Works on a copy so the packaged mesh stays unchanged for later fits.
-            Mesh fit2 = UnityEngine.Object.Instantiate(Mesh);
+            Mesh copy = UnityEngine.Object.Instantiate(Mesh);
             try
             {
-            fit2.name = Mesh.name + "/" + stock.name;
+            copy.name = Mesh.name + "/" + stock.name;
             // Example: bounds center (0,1,0), vertex (0,2,0), scale 0.5, no rotation, fit.Center
             // (3,0,0) gives (3,0.5,0).
             Vector3 center = Mesh.bounds.center;
-            Vector3[] pts = fit2.vertices;
-            Vector3[] src = fit2.normals;
+            Vector3[] pts = copy.vertices;
+            Vector3[] normals = copy.normals;
             Matrix4x4 place = Matrix4x4.TRS(Vector3.zero, fit.Rotation, new Vector3(fit.Scale, fit.Scale, fit.Scale));
             // Normals take the rotation only, so they stay unit length under any scale.
-            Matrix4x4 died = Matrix4x4.Rotate(fit.Rotation);
+            Matrix4x4 turn = Matrix4x4.Rotate(fit.Rotation);
             for (int i = 0; i < pts.Length; i++)
             {
                 Vector3 o = PackSurface.Point(place, new Vector3(pts[i].x - center.x, pts[i].y - center.y, pts[i].z - center.z));
                 pts[i] = new Vector3(fit.Center.x + o.x, fit.Center.y + o.y, fit.Center.z + o.z);
-                src[i] = PackSurface.Point(died, src[i]);
+                normals[i] = PackSurface.Point(turn, normals[i]);
             }
-            fit2.vertices = pts;
-            fit2.normals = src;
-            fit2.RecalculateBounds();
+            copy.vertices = pts;
+            copy.normals = normals;
+            copy.RecalculateBounds();
             // Frees the CPU copy; the fitted mesh can no longer be read from script.
-            fit2.UploadMeshData(true);
-            fitted[key] = fit2;
-            return fit2;
+            copy.UploadMeshData(true);
+            fitted[key] = copy;
+            return copy;
             }
             catch
             {
                 // A half-built copy is destroyed and never cached.
-                UnityEngine.Object.Destroy(fit2);
+                UnityEngine.Object.Destroy(copy);
                 throw;
             }
         }

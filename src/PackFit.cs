@@ -232,28 +232,28 @@ namespace WuwaResourcePacks
                     }
                 }
             }
-            // These values hold the result before the Reach clamp. frame0 keeps the unclamped
-            // center so that Shift records the clamp's offset.
-            var raise = best.Center; var center0 = best.Near; var other0 = best.Other; var rest0 = best.Rest;
+            // These values hold the result before the Reach clamp. unclamped keeps that center so
+            // that Shift records the clamp's offset.
+            var placed = best.Center; var near0 = best.Near; var other0 = best.Other; var rest0 = best.Rest;
             var authored0 = best.Authored;
-            var frame0 = raise;
-            var drift = raise - stock.center;
+            var unclamped = placed;
+            var drift = placed - stock.center;
             var scaleDrift = Vector3.Scale(drift, host).magnitude;
             // Drift from the stock center is limited to Reach in host-scaled units; e.g. a drift
             // of 0.6 is scaled by 0.75 to land at 0.45. Palm distances, Rest and camera distance
             // are then measured again at the new center, while Authored keeps its seated value.
             if (scaleDrift > Reach) {
-                raise = stock.center + drift * (Reach / scaleDrift);
-                var c = Probe(raise, su, artG, left, right);
-                center0 = c.Near; other0 = c.Other;
+                placed = stock.center + drift * (Reach / scaleDrift);
+                var c = Probe(placed, su, artG, left, right);
+                near0 = c.Near; other0 = c.Other;
                 var hand = best.Hand == 0 ? left : right;
-                if (hand.HasValue) rest0 = (Vector3.Dot(raise, u) + artLow -
+                if (hand.HasValue) rest0 = (Vector3.Dot(placed, u) + artLow -
                     Vector3.Dot(hand.Value, u)) * su;
-                camera = CameraDistance(raise, gripPoint, host);
+                camera = CameraDistance(placed, gripPoint, host);
             }
-            return new PackFit(raise, rotation, scale, Overshoot(stock, extents), center0,
-                center0, other0, center0, gripSurface, rest0, authored0, camera,
-                best.Hand, adjust, raise - frame0);
+            return new PackFit(placed, rotation, scale, Overshoot(stock, extents), near0,
+                near0, other0, near0, gripSurface, rest0, authored0, camera,
+                best.Hand, adjust, placed - unclamped);
         }
         /// <summary>
         /// A scored placement. Near is the smallest absolute palm distance, and SignedL and SignedR

@@ -72,10 +72,8 @@ public sealed class PackVisual : MonoBehaviour
                 Stopwatch timer = Stopwatch.StartNew();
                 Transform mount = slot.Stock.transform;
 
-                PackFit fit;
-                int best;
-                fit = FitFor(kind, slot.Original.bounds, art.Mesh.bounds, root, mount, grip, fp,
-                             out best, slot.Original, art.Mesh, Matrix4x4.identity, mode != ItemMode.ThirdPerson);
+                PackFit fit = FitFor(kind, slot.Original.bounds, art.Mesh.bounds, root, mount, grip, fp,
+                             out int path, slot.Original, art.Mesh, Matrix4x4.identity, mode != ItemMode.ThirdPerson);
                 timer.Stop();
                 // Written as !(Scale > 0) so NaN fails too, along with zero and negative scales.
                 if (!(fit.Scale > 0f) || !float.IsFinite(fit.Scale)) throw new InvalidOperationException("Invalid stock bounds");
@@ -99,10 +97,10 @@ public sealed class PackVisual : MonoBehaviour
                     // a centre of (0, 0.1, 0) gives a local position of (0, -0.1, 0).
                     meshHost.transform.localPosition = -art.Mesh.bounds.center;
                     meshHost.AddComponent<MeshFilter>().sharedMesh = art.Mesh;
-                    MeshRenderer smr = slot.Renderer = meshHost.AddComponent<MeshRenderer>();
-                    smr.sharedMaterials = slot.Materials;
-                    smr.shadowCastingMode = slot.Stock.shadowCastingMode;
-                    smr.receiveShadows = slot.Stock.receiveShadows;
+                    MeshRenderer renderer = slot.Renderer = meshHost.AddComponent<MeshRenderer>();
+                    renderer.sharedMaterials = slot.Materials;
+                    renderer.shadowCastingMode = slot.Stock.shadowCastingMode;
+                    renderer.receiveShadows = slot.Stock.receiveShadows;
                     slot.Block = new MaterialPropertyBlock();
 
                     // Hide the stock mesh while this copy draws; remember whether it
@@ -114,7 +112,7 @@ public sealed class PackVisual : MonoBehaviour
                     if (slot.Held) slot.Stock.forceRenderingOff = true;
                     FpGear.Sync(slot, plugin, kind);
                     // If the stock mesh was already hidden, the copy starts hidden too.
-                    smr.enabled = slot.Stock.enabled && slot.Stock.gameObject.activeInHierarchy && !slot.SavedOff;
+                    renderer.enabled = slot.Stock.enabled && slot.Stock.gameObject.activeInHierarchy && !slot.SavedOff;
                 }
                 else
                 {
@@ -132,7 +130,7 @@ public sealed class PackVisual : MonoBehaviour
                 plugin.Once(kind + "/" + mode + "/" + slot.Original.name + "#" + list.IndexOf(slot),
                     "PACK_SKIN kind=" + kind + " mode=" + mode + " node=" + slot.Stock.name
                     + " slot=" + list.IndexOf(slot)
-                    + " path=" + PathName(best) + " ms=" + timer.Elapsed.TotalMilliseconds.ToString("F3")
+                    + " path=" + PathName(path) + " ms=" + timer.Elapsed.TotalMilliseconds.ToString("F3")
                     + " stock=" + slot.Original.bounds.size + " art=" + art.Mesh.bounds.size
                     + " scale=" + fit.Scale.ToString("F3") + " overflow=" + fit.Overflow.ToString("F3")
                     + " surface=" + fit.GripSurface.ToString("F3") + " near=" + fit.Near.ToString("F3")
@@ -146,7 +144,7 @@ public sealed class PackVisual : MonoBehaviour
                 {
                     plugin.Once("reuse/" + seen,
                         "PACK_FIT_REUSE kind=" + kind + " mode=" + mode + " slot=" + list.IndexOf(slot)
-                        + " path=" + PathName(best)
+                        + " path=" + PathName(path)
                         + " baked_hits=" + PackPose.BakedHits
                         + " memo_hits=" + PackPose.MemoHits + " solves=" + PackPose.Solves
                         + " surface_queries=" + PackSurface.Queries + " surface_reads=" + PackSurface.Reads
@@ -192,13 +190,13 @@ public sealed class PackVisual : MonoBehaviour
         }
         // Lookup order is the baked table, then the memo, then a fresh solve that is remembered.
         // The path codes 0, 1 and 2 match PathName.
-        ulong key = PackPose.Key(in inputs, out uint payload);
-        if (PackPose.TryBaked(key, payload, out PackFit baked)) { path = 0; return baked; }
-        if (PackPose.TryMemo(key, payload, out PackFit memo)) { path = 1; return memo; }
-        PackFit remembered = SolveFor(in inputs, stockMesh, artMesh, stockToNode);
-        PackPose.Remember(key, payload, remembered);
+        ulong key = PackPose.Key(in inputs, out uint alt);
+        if (PackPose.TryBaked(key, alt, out PackFit baked)) { path = 0; return baked; }
+        if (PackPose.TryMemo(key, alt, out PackFit memo)) { path = 1; return memo; }
+        PackFit solved = SolveFor(in inputs, stockMesh, artMesh, stockToNode);
+        PackPose.Remember(key, alt, solved);
         path = 2;
-        return remembered;
+        return solved;
     }
 
     internal static PackPose.Inputs InputsFor(Bounds stock, Bounds art, Transform root, Transform node,
@@ -302,11 +300,11 @@ public sealed class PackVisual : MonoBehaviour
             // A re-enable from elsewhere drops our hold and clears SavedOff, so Restore will leave
             // the stock mesh showing. The line below then hides it again under a fresh hold.
             if (slot.Held && !off) { slot.SavedOff = false; slot.Held = false; } // someone re-enabled it: let go
-            // Skin means something else hid the stock mesh, not this hold. The copy then stays
-            // hidden as well.
-            bool skin = off && !slot.Held;
-            if (!skin && !off) { slot.Stock.forceRenderingOff = true; slot.Held = true; }
-            slot.Renderer.enabled = slot.Stock.enabled && slot.Stock.gameObject.activeInHierarchy && !skin;
+            // hiddenElsewhere means something else hid the stock mesh, not this hold. The copy then
+            // stays hidden as well.
+            bool hiddenElsewhere = off && !slot.Held;
+            if (!hiddenElsewhere && !off) { slot.Stock.forceRenderingOff = true; slot.Held = true; }
+            slot.Renderer.enabled = slot.Stock.enabled && slot.Stock.gameObject.activeInHierarchy && !hiddenElsewhere;
             // Mirror the stock mesh's per-instance property block. Un-drawn slots skip.
             if (slot.Renderer.enabled)
             {
