@@ -15,20 +15,20 @@ namespace WuwaResourcePacks
         // world materials, created once and shared by every drop of this kind.
         Material[] world;
 
-        readonly UnityEngine.Texture2D[] images;
+        readonly Texture2D[] images;
 
         /// <summary>
         /// Keyed by stock mesh name and fit; these meshes are owned here and destroyed in Dispose.
         /// </summary>
-        readonly Dictionary<ValueTuple<string, PackFit>, Mesh> fitted = new Dictionary<ValueTuple<string, PackFit>, Mesh>();
+        readonly Dictionary<(string, PackFit), Mesh> fitted = new Dictionary<(string, PackFit), Mesh>();
 
         /// <summary>
         /// Last fitted mesh per mode and stock name; entries here are only forgotten, never
         /// destroyed through this map.
         /// </summary>
-        readonly Dictionary<ValueTuple<ItemMode, string>, ValueTuple<Mesh, PackFit>> recent = new Dictionary<ValueTuple<ItemMode, string>, ValueTuple<Mesh, PackFit>>();
+        readonly Dictionary<(ItemMode, string), (Mesh, PackFit)> recent = new Dictionary<(ItemMode, string), (Mesh, PackFit)>();
 
-        PackArt(Mesh mesh, UnityEngine.Texture2D[] textures)
+        PackArt(Mesh mesh, Texture2D[] textures)
         {
             Mesh = mesh;
             images = textures;
@@ -38,7 +38,7 @@ namespace WuwaResourcePacks
         // conform is paid once per stock mesh instead of once per drop.
         internal Mesh Fitted(Mesh stock, PackFit fit)
         {
-            ValueTuple<string, PackFit> key = new ValueTuple<string, PackFit>(stock.name, fit);
+            (string, PackFit) key = (stock.name, fit);
             // A destroyed entry reads as null and is rebuilt in place.
             if (fitted.TryGetValue(key, out Mesh hit) && hit != null)
             {
@@ -87,12 +87,12 @@ namespace WuwaResourcePacks
 
         internal void Remember(ItemMode mode, Mesh stock, Mesh fitted, PackFit fit)
         {
-            recent[new ValueTuple<ItemMode, string>(mode, stock.name)] = new ValueTuple<Mesh, PackFit>(fitted, fit);
+            recent[(mode, stock.name)] = (fitted, fit);
         }
 
         internal bool Recall(ItemMode mode, string stock, out Mesh mesh, out PackFit fit)
         {
-            if (recent.TryGetValue(new ValueTuple<ItemMode, string>(mode, stock), out ValueTuple<Mesh, PackFit> hit) && hit.Item1 != null)
+            if (recent.TryGetValue((mode, stock), out (Mesh, PackFit) hit) && hit.Item1 != null)
             {
                 mesh = hit.Item1;
                 fit = hit.Item2;
@@ -129,9 +129,8 @@ namespace WuwaResourcePacks
                     // Copying the stock material carries its shader state, including the
                     // first-person property and keyword, into the overrides below.
                     Material m = mats[i] = firstPerson ? new Material(source) : new Material(shader);
-                    UnityEngine.Texture2D img = images[i];
                     m.name = Mesh.name + "/" + (firstPerson ? "fp" : "world") + "/" + i;
-                    m.mainTexture = img;
+                    m.mainTexture = images[i];
                     m.mainTextureOffset = Vector2.zero;
                     m.mainTextureScale = Vector2.one;
                     // White tint and cleared stock maps leave the pack texture as the only colour
@@ -214,8 +213,7 @@ namespace WuwaResourcePacks
         internal void Dispose()
         {
             DestroyMaterials(world);
-            UnityEngine.Texture2D[] textures = images;
-            foreach (UnityEngine.Texture2D img in textures)
+            foreach (Texture2D img in images)
             {
                 if (img != null)
                 {
@@ -281,7 +279,7 @@ namespace WuwaResourcePacks
                 nrm[i] = new Vector3(Number(r), Number(r), Number(r));
                 uv[i] = new Vector2(Number(r), Number(r));
             }
-            UnityEngine.Texture2D[] images = new UnityEngine.Texture2D[sub];
+            Texture2D[] images = new Texture2D[sub];
             Mesh mesh = null;
             bool published = false;
             try
@@ -331,8 +329,8 @@ namespace WuwaResourcePacks
                 }
                 // 2x2 is a placeholder that LoadImage resizes; its true flag frees the CPU copy
                 // after upload.
-                images[s] = new UnityEngine.Texture2D(2, 2, TextureFormat.RGBA32, true) { name = $"Wuwa/{kind}/{s}", wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontUnloadUnusedAsset };
-                if (!UnityEngine.ImageConversion.LoadImage(images[s], png, true))
+                images[s] = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = $"Wuwa/{kind}/{s}", wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontUnloadUnusedAsset };
+                if (!ImageConversion.LoadImage(images[s], png, true))
                 {
                     throw new InvalidDataException("PNG decode failed");
                 }
@@ -361,7 +359,7 @@ namespace WuwaResourcePacks
                     {
                         UnityEngine.Object.Destroy(mesh);
                     }
-                    foreach (UnityEngine.Texture2D img in images)
+                    foreach (Texture2D img in images)
                     {
                         if (img != null)
                         {

@@ -369,7 +369,7 @@ namespace WuwaResourcePacks
                 out _, out _, out d) ? d : -1f;
         }
         static float Dist(PackSurface.Entry shape, Vector3 palm) {
-            return Dist(shape, Vector3.zero, new Vector3?(palm));
+            return Dist(shape, Vector3.zero, palm);
         }
         /// <summary>
         /// Same distance, negated when the palm lies behind the surface normal at the nearest

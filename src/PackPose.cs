@@ -49,7 +49,7 @@ namespace WuwaResourcePacks
             /// Strings add their length first and null adds -1, so a missing string starts with a
             /// different value from any present one.
             /// </summary>
-            internal void Add(string s) { Add(s == null ? -1 : s.Length); if (s != null) for (int k = 0; k < s.Length; k++) Add((int)s[k]); }
+            internal void Add(string s) { Add(s == null ? -1 : s.Length); if (s != null) for (int k = 0; k < s.Length; k++) Add(s[k]); }
             /// <summary>
             /// A presence flag keeps a missing vector apart from a zero one.
             /// </summary>

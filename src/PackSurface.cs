@@ -19,7 +19,7 @@ internal static class PackSurface
     }
     private static readonly Dictionary<string, Entry> cache = new();
 
-    internal static PackSurface.Entry Raw(UnityEngine.Mesh mesh, out string why)
+    internal static Entry Raw(UnityEngine.Mesh mesh, out string why)
     {
         why = null;
         if (mesh == null) { why = "no mesh"; return null; }
@@ -111,7 +111,7 @@ internal static class PackSurface
 
     /// Bounded to prevent unbounded growth; once full, new entries are not cached.
     private const int Limit = 8;
-    private static void Insert(System.Collections.Generic.Dictionary<string, Entry> map, string key, Entry entry)
+    private static void Insert(Dictionary<string, Entry> map, string key, Entry entry)
     {
         // Once full, the cache stays full until Clear. Later meshes are rebuilt on every call and
         // counted as overflows.

@@ -173,7 +173,7 @@ public sealed class PackVisual : MonoBehaviour
                                    Transform grip, bool fp, Mesh stockMesh = null, Mesh artMesh = null,
                                    Matrix4x4 stockToNode = default, bool pickup = true)
     {
-        int _; return FitFor(kind, stock, art, root, node, grip, fp, out _, stockMesh, artMesh, stockToNode, pickup);
+        return FitFor(kind, stock, art, root, node, grip, fp, out _, stockMesh, artMesh, stockToNode, pickup);
     }
 
     internal static PackFit FitFor(PackKind kind, Bounds stock, Bounds art, Transform root, Transform node, Transform grip,
@@ -212,7 +212,7 @@ public sealed class PackVisual : MonoBehaviour
         Facing = Snap(node.InverseTransformDirection(fp ? -root.forward : root.forward)),
         Left = Palm(grip, "LeftHand", node),
         Right = Palm(grip, "RightHand", node),
-        Grip = grip == null ? (System.Nullable<Vector3>)null : node.InverseTransformPoint(grip.position),
+        Grip = grip == null ? null : node.InverseTransformPoint(grip.position),
         Target = target,
     };
 
@@ -324,8 +324,7 @@ public sealed class PackVisual : MonoBehaviour
             if (mode == ItemMode.FirstPerson) FpGear.Sync(slot, owner, kind);
             // Keep writing for one frame after spinning stops. Angle is 0 by then, so the pivot
             // snaps back to Rest once and is not touched afterwards.
-            bool move = spin || spinning;
-            if (move) slot.Pivot.localRotation = slot.Rest * Quaternion.AngleAxis(angle, Vector3.up);
+            if (spin || spinning) slot.Pivot.localRotation = slot.Rest * Quaternion.AngleAxis(angle, Vector3.up);
         }
         spinning = spin;
     }
