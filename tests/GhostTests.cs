@@ -19,7 +19,7 @@ namespace WuwaResourcePacks.Tests
         }
     }
 
-    // The drop preview (job 9) and its leases.
+    // The drop preview and its leases.
     public class GhostTests : IClassFixture<ModFixture>, IDisposable
     {
         readonly ModFixture mod;
